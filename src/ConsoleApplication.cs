@@ -102,9 +102,8 @@ namespace BraraTia.WaveConverterCafe
 
                         DateTime outputTime = File.GetLastWriteTime(outputFilePath);
 
-                        // Equal timestamps do not count as up to date, so the file is converted
-                        // again.
-                        if (inputTime < outputTime)
+                        // An input that is not newer than its output is skipped.
+                        if (inputTime <= outputTime)
                         {
                             continue;
                         }
@@ -411,9 +410,9 @@ namespace BraraTia.WaveConverterCafe
             Console.WriteLine("      --dspadpcm                         DSP ADPCM [默认]");
             Console.WriteLine("      --loopStart <循环起始帧>       指定循环起始帧");
             Console.WriteLine("      --loopEnd <循环结束帧或结束>  指定循环结束帧");
-            Console.WriteLine("  -v, --解释                          解释正在做什么");
-            Console.WriteLine("  -u, --更新                           仅当输入文件比输出文件新时才更新");
-            Console.WriteLine("  -h, --帮助                             显示此帮助并退出");
+            Console.WriteLine("  -v, --verbose                          解释正在做什么");
+            Console.WriteLine("  -u, --update                           仅当输入文件比输出文件新时才更新");
+            Console.WriteLine("  -h, --help                             显示此帮助并退出");
             Console.WriteLine("  -o <文件名>                          指定输出文件名");
         }
 
