@@ -67,12 +67,12 @@ namespace BraraTia.SoundFoundation.Conversion.BraraTiaBinary
             int history1 = start >= 1 ? decoded[start - 1] : 0;
             int history2 = start >= 2 ? decoded[start - 2] : 0;
             int end = Math.Min(start + SamplesPerFrame, samples.Length);
+            double step = 2048.0 * (1 << scale);
             long error = 0;
 
             for (int i = start; i < end; i++)
             {
                 int prediction = c1 * history1 + c2 * history2 + 1024;
-                double step = 2048.0 * (1 << scale);
                 int nibble = (int)Math.Round((samples[i] * 2048.0 + 1024 - prediction) / step);
                 nibble = Math.Max(-8, Math.Min(7, nibble));
 
@@ -103,13 +103,12 @@ namespace BraraTia.SoundFoundation.Conversion.BraraTiaBinary
 
             for (int f = 0; f < frameCount; f++)
             {
-                statistics[f] = new double[5];
+                double[] s = statistics[f] = new double[5];
                 for (int i = f * SamplesPerFrame; i < Math.Min((f + 1) * SamplesPerFrame, samples.Length); i++)
                 {
                     double x0 = samples[i];
                     double x1 = i >= 1 ? samples[i - 1] : 0;
                     double x2 = i >= 2 ? samples[i - 2] : 0;
-                    double[] s = statistics[f];
                     s[0] += x1 * x1;
                     s[1] += x1 * x2;
                     s[2] += x2 * x2;
