@@ -63,7 +63,7 @@ namespace BraraTia.WaveConverterCafe.Tests
             Assert.Equal(0, this.Run("--loopStart", "100", "--loopEnd", "2000", "a.wav").Code);
             short[][] decoded = this.AssertFile("a.dspadpcm.bfwav", 2, a, true, 100, 2000);
             byte[] file = File.ReadAllBytes(Path.Combine(this.folder, "a.dspadpcm.bfwav"));
-            int adpcmInfo = ChannelInfo(file, 1) + Read(file, ChannelInfo(file, 1) + 12, 4);
+            int adpcmInfo = AdpcmInfo(file, 1);
             Assert.Equal(file[SampleOffset(file, 1) + 100 / 14 * 8], Read(file, adpcmInfo + 38, 2));
             Assert.Equal(decoded[1][99], (short)Read(file, adpcmInfo + 40, 2));
             Assert.Equal(decoded[1][98], (short)Read(file, adpcmInfo + 42, 2));
@@ -263,7 +263,7 @@ namespace BraraTia.WaveConverterCafe.Tests
         private static short[] Decode(byte[] file, int channel, int encoding, int frameCount)
         {
             int samples = SampleOffset(file, channel);
-            int adpcmInfo = ChannelInfo(file, channel) + Read(file, ChannelInfo(file, channel) + 12, 4);
+            int adpcmInfo = AdpcmInfo(file, channel);
             var decoded = new short[frameCount];
             int history1 = 0;
             int history2 = 0;
@@ -289,6 +289,11 @@ namespace BraraTia.WaveConverterCafe.Tests
         {
             int info = Read(file, 0x18, 4);
             return info + 0x1C + Read(file, info + 0x20 + channel * 8 + 4, 4);
+        }
+
+        private static int AdpcmInfo(byte[] file, int channel)
+        {
+            return ChannelInfo(file, channel) + Read(file, ChannelInfo(file, channel) + 12, 4);
         }
 
         private static int SampleOffset(byte[] file, int channel)
