@@ -247,11 +247,14 @@ namespace BraraTia.WaveConverterCafe
 
                 if (this.rules.ContainsKey(parameter))
                 {
-                    // A registered key that does not start with a dash leaves tokens as it was
-                    // from the previous argument, so the previous branch runs again.
+                    // A registered key that does not start with a dash is a plain value.
                     if (parameter.StartsWith("--") || parameter.StartsWith("-"))
                     {
                         tokens = new string[] { string.Empty, parameter };
+                    }
+                    else
+                    {
+                        tokens = new string[] { parameter };
                     }
                 }
                 else
@@ -311,8 +314,8 @@ namespace BraraTia.WaveConverterCafe
 
                             if (!rule.IsValidTooLittle(argc))
                             {
-                                // The result names the new key, not the option that came up short.
-                                return new Result(Result.Kinds.TooLittleOptionParameters, key);
+                                // The result names the option that came up short.
+                                return new Result(Result.Kinds.TooLittleOptionParameters, last);
                             }
                         }
                         last = key;

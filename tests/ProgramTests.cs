@@ -174,6 +174,18 @@ namespace BraraTia.WaveConverterCafe.Tests
             Assert.Single(Directory.GetFiles(this.folder));
         }
 
+        [Fact]
+        public void ParserTakesARegisteredKeyWithoutADashAsAValue()
+        {
+            var parser = new CommandLineParser();
+            parser.AddRule("-o", 1, 1);
+            parser.AddRule("in");
+
+            Assert.Equal(CommandLineParser.Result.Kinds.Done, parser.Parse(new[] { "in", "-o", "x", "in" }).Kind);
+            Assert.Equal(new[] { "in", "in" }, parser.GetValues());
+            Assert.Equal(new[] { "x" }, parser.GetOptionValues("-o"));
+        }
+
         #endregion
 
         #region Helpers
