@@ -193,7 +193,7 @@ namespace BraraTia.WaveConverterCafe
                 }
 
                 // Returns a copy, so callers cannot change the stored list.
-                return ((StringList)this.options[key]).Cast<string>().ToArray();
+                return ((StringList)this.options[key]).ToArray();
             }
         }
 
