@@ -304,18 +304,18 @@ namespace BraraTia.WaveConverterCafe
 
             if (parser.ContainsOption("--loopStart"))
             {
-                var temp = parser.GetOptionValues("--loopStart");
+                var values = parser.GetOptionValues("--loopStart");
 
                 // The rule requires one argument, so parsing already failed unless a value
                 // follows.
-                if (temp.Length == 0)
+                if (values.Length == 0)
                 {
                     throw new Exception();
                 }
 
-                if (1 < temp.Length)
+                if (1 < values.Length)
                 {
-                    var inputFile = temp[1];
+                    var inputFile = values[1];
 
                     if (inputFile != null && inputFile != string.Empty)
                     {
@@ -324,7 +324,7 @@ namespace BraraTia.WaveConverterCafe
                 }
                 // int.Parse throws on text that is not a number; Run catches that and shows the
                 // usage.
-                settings.LoopStart = int.Parse(temp[0]);
+                settings.LoopStart = int.Parse(values[0]);
 
                 if (settings.LoopStart < 0)
                 {
@@ -335,16 +335,16 @@ namespace BraraTia.WaveConverterCafe
 
             if (parser.ContainsOption("--loopEnd"))
             {
-                var temp = parser.GetOptionValues("--loopEnd");
+                var values = parser.GetOptionValues("--loopEnd");
 
-                if (temp.Length == 0)
+                if (values.Length == 0)
                 {
                     throw new Exception();
                 }
 
-                if (1 < temp.Length)
+                if (1 < values.Length)
                 {
-                    var inputFile = temp[1];
+                    var inputFile = values[1];
 
                     if (inputFile != null && inputFile != string.Empty)
                     {
@@ -354,13 +354,13 @@ namespace BraraTia.WaveConverterCafe
 
                 // The word "end" in any letter case stands for the last frame and is stored as
                 // int.MaxValue.
-                if (temp[0].ToLower() == "end")
+                if (values[0].ToLower() == "end")
                 {
                     settings.LoopEnd = int.MaxValue;
                 }
                 else
                 {
-                    settings.LoopEnd = int.Parse(temp[0]);
+                    settings.LoopEnd = int.Parse(values[0]);
 
                     if (settings.LoopEnd < 0)
                     {
