@@ -1,5 +1,3 @@
-using BraraTia.WaveConverterCafe;
-
 namespace BraraTia.WaveConverterCafe
 {
     class Program
