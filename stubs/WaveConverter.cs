@@ -188,12 +188,12 @@ namespace BraraTia.SoundFoundation.Conversion.BraraTiaBinary
             this.Put(file, info + 0x1C, channelCount, 4);
 
             int channelInfos = 0x20 + channelCount * 8;
-            int adpcmInfos0 = channelInfos + channelCount * ChannelInfoSize;
+            int firstAdpcmInfo = channelInfos + channelCount * ChannelInfoSize;
 
             for (int c = 0; c < channelCount; c++)
             {
                 int channelInfo = channelInfos + c * ChannelInfoSize;
-                int adpcmInfo = adpcmInfos0 + c * adpcmInfoSize;
+                int adpcmInfo = firstAdpcmInfo + c * adpcmInfoSize;
 
                 this.Put(file, info + 0x20 + c * 8, 0x7100, 2);
                 this.Put(file, info + 0x20 + c * 8 + 4, channelInfo - 0x1C, 4);
